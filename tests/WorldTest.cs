@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using SiegeNights;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SiegeNights.Tests;
+
+/// <summary>
+/// Loads the plug-in as the mod loader does and starts a world as the example does, with the
+/// settings under a temporary root and the printed lines captured; Dispose closes both.
+/// </summary>
+public abstract class WorldTest : IDisposable
+{
+    protected const float Step = 0.05f;
+    protected readonly StringWriter Output = new();
+    protected readonly string Root = Directory.CreateTempSubdirectory().FullName;
+    private readonly TextWriter _console = Console.Out;
+    private GameObject _loader;
+
+    protected WorldTest()
+    {
+        Console.SetOut(Output);
+        Paths.GameRootPath = Root;
+    }
+
+    protected string SettingsFile => Path.Combine(Paths.ConfigPath, "nightwarden.valheim.siegenights.cfg");
+
+    protected void Load(bool server = true, bool player = true, bool graphics = true)
+    {
+        _loader = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(_loader);
+        _loader.AddComponent<SiegePlugin>();
+        Game.StartWorld(server, player, graphics);
+        Engine.Frame(Step);
+    }
+
+    /// <summary>Sends a console line and returns the console's reply.</summary>
+    protected static string Run(string line)
+    {
+        Terminal.instance.TryRunCommand(line);
+        return Terminal.instance.m_lines.Last();
+    }
+
+    protected static void Wait(float seconds)
+    {
+        for (int frame = 0; frame < Math.Round(seconds / Step); frame++) Engine.Frame(Step);
+    }
+
+    public void Dispose()
+    {
+        Game.StopWorld();
+        UnityEngine.Object.Destroy(_loader);
+        Console.SetOut(_console);
+        Directory.Delete(Root, true);
+    }
+}
