@@ -36,7 +36,7 @@ while (Console.ReadLine() is { } input && input.Trim() != "quit")
 static void Attack()
 {
     var player = Player.m_localPlayer;
-    var struck = Character.s_characters.Where(c => c != player && Vector3.Distance(c.transform.position, player.transform.position) <= Reach).ToList();
+    var struck = UnityEngine.Object.FindObjectsOfType<Character>().Where(c => c != player && Vector3.Distance(c.transform.position, player.transform.position) <= Reach).ToList();
     foreach (var creature in struck) creature.Damage(new HitData { m_damage = new() { m_damage = SwingDamage }, m_attacker = player });
     Console.WriteLine($"You swing and hit {struck.Count}.");
 }

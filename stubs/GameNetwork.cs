@@ -213,7 +213,6 @@ public class ZNetView : MonoBehaviour
         if (ZDOMan.instance == null) return;
         m_zdo = s_loading ?? ZDOMan.instance.CreateNewZDO(transform.position, name.GetStableHashCode());
         if (s_loading == null) m_zdo.Persistent = m_persistent;
-        else transform.position = m_zdo.GetPosition();
         ZNetScene.instance?.m_instances.Add(m_zdo, this);
     }
 

@@ -46,6 +46,9 @@ namespace UnityEngine
             obj.m_destroyed = true;
         }
 
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            GameObject.s_all.Where(go => go.activeInHierarchy).SelectMany(go => go.m_components.OfType<T>()).ToArray();
+
         public static void DontDestroyOnLoad(Object obj) { if (obj is GameObject go) go.m_keep = true; }
     }
 

@@ -46,6 +46,29 @@ public abstract class WorldTest : IDisposable
         return Terminal.instance.m_lines.Last();
     }
 
+    /// <summary>Builds the free test outpost ahead of the local player.</summary>
+    protected static string Outpost()
+    {
+        if (!Terminal.instance.IsCheatsEnabled()) Run("devcommands");
+        return Run("siege outpost");
+    }
+
+    /// <summary>Writes settings before the plug-in loads, or before "siege reload".</summary>
+    protected void Settings(string section, params string[] lines)
+    {
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.AppendAllLines(SettingsFile, new[] { $"[{section}]" }.Concat(lines));
+    }
+
+    /// <summary>The living raiders, with their networked data.</summary>
+    protected static Character[] Raiders => Character.s_characters.Where(c => RaiderCombat.Data(c)?.GetLong("siegenights_raider") > 0).ToArray();
+
+    /// <summary>Hits every living raider once.</summary>
+    protected static void Strike(Character attacker, float damage = 100f)
+    {
+        foreach (var raider in Raiders) raider.Damage(new HitData { m_damage = new() { m_damage = damage }, m_attacker = attacker });
+    }
+
     protected static void Wait(float seconds)
     {
         for (int frame = 0; frame < Math.Round(seconds / Step); frame++) Engine.Frame(Step);
