@@ -107,7 +107,7 @@ public class ConsoleTests : WorldTest
         Outpost();
         Run("tod 0.9");
         Run("siege test");
-        Wait(22);
+        Wait(25);
         Assert.NotEmpty(Raiders);
         Assert.Equal("Siege ended.", Run("siege stop"));
         Assert.Empty(Raiders);

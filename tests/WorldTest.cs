@@ -46,6 +46,14 @@ public abstract class WorldTest : IDisposable
         return Terminal.instance.m_lines.Last();
     }
 
+    /// <summary>Closes the world and loads it again with what it saved.</summary>
+    protected static void Reload()
+    {
+        var saved = Game.StopWorld();
+        Game.StartWorld(saved: saved);
+        Wait(1.5f);
+    }
+
     /// <summary>Builds the free test outpost ahead of the local player.</summary>
     protected static string Outpost()
     {
