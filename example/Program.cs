@@ -8,7 +8,7 @@ using System.Linq;
 using SiegeNights;
 using UnityEngine;
 
-const float Step = 0.05f, Reach = 4f, SwingDamage = 30f;
+const float Step = 1f / 32f, Reach = 4f, SwingDamage = 30f;
 
 var loader = new GameObject("BepInEx_Manager");
 UnityEngine.Object.DontDestroyOnLoad(loader);

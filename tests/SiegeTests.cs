@@ -54,7 +54,7 @@ public class SiegeTests : WorldTest
         Run("tod 0.9");
         Run("siege test");
         if (cause == "water") ZoneSystem.instance.m_waterLevel = 40f;
-        Wait(22);
+        Wait(25);
         if (cause == "daybreak") Run("tod 0.5");
         if (cause == "scatter") Raiders[0].transform.position += new Vector3(200f, 0f, 0f);
         Wait(cause == "timeout" ? 62 : cause == "water" ? 17 : 2);

@@ -16,7 +16,7 @@ namespace SiegeNights.Tests;
 /// </summary>
 public abstract class WorldTest : IDisposable
 {
-    protected const float Step = 0.05f;
+    protected const float Step = 1f / 32f;
     protected readonly StringWriter Output = new();
     protected readonly string Root = Directory.CreateTempSubdirectory().FullName;
     private readonly TextWriter _console = Console.Out;
@@ -70,6 +70,14 @@ public abstract class WorldTest : IDisposable
 
     /// <summary>The living raiders, with their networked data.</summary>
     protected static Character[] Raiders => Character.s_characters.Where(c => RaiderCombat.Data(c)?.GetLong("siegenights_raider") > 0).ToArray();
+
+    /// <summary>Places a creature of the prefab table, tagged as a raider of the given siege unless 0.</summary>
+    protected static Character Spawn(string prefab, Vector3 position, long siege = 0L)
+    {
+        var creature = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<Character>();
+        if (siege != 0L) RaiderCombat.Data(creature).Set("siegenights_raider", siege);
+        return creature;
+    }
 
     /// <summary>Hits every living raider once.</summary>
     protected static void Strike(Character attacker, float damage = 100f)
