@@ -96,16 +96,36 @@ public class EnvMan : MonoBehaviour
     }
 }
 
-public class RandomEvent { public string m_name; }
+public class RandomEvent
+{
+    public string m_name;
+    public float m_duration = 60f, m_time;
+}
 
+/// <summary>Every m_eventInterval seconds, starts one of m_events near the local player; an event ends after its duration.</summary>
 public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
+    public readonly List<RandomEvent> m_events = new();
+    public float m_eventInterval = 10f;
     private RandomEvent m_randomEvent;
+    private float m_timer;
     private void Awake() => instance = this;
 
+    private void Update()
+    {
+        if (m_randomEvent != null && (m_randomEvent.m_time += Time.deltaTime) >= m_randomEvent.m_duration) SetRandomEvent(null, Vector3.zero);
+        if ((m_timer += Time.deltaTime) < m_eventInterval || m_randomEvent != null || m_events.Count == 0 || Player.m_localPlayer == null) return;
+        m_timer = 0f;
+        SetRandomEvent(m_events[UnityEngine.Random.Range(0, m_events.Count)], Player.m_localPlayer.transform.position);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetRandomEvent(RandomEvent ev, Vector3 pos) => m_randomEvent = ev;
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
+    {
+        if (ev != null) ev.m_time = 0f;
+        m_randomEvent = ev;
+    }
 
     public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
 }

@@ -155,17 +155,16 @@ public class CombatTests : WorldTest
         new GameObject("Boss spawner").AddComponent<CreatureSpawner>().m_creaturePrefab = boss;
         new GameObject("Area") { transform = { position = place } }.AddComponent<SpawnArea>().m_prefab = ZNetScene.instance.GetPrefab("Goblin");
         new GameObject("System").AddComponent<SpawnSystem>().m_spawners.Add(new() { m_prefab = ZNetScene.instance.GetPrefab("Seeker") });
+        RandEventSystem.instance.m_events.Add(new RandomEvent { m_name = "army" });
         int Count(string name) => Object.FindObjectsOfType<Character>().Count(c => c.name == name);
-        Wait(10);
+        Wait(11);
         Assert.Equal((0, 0, 0, 1), (Count("Ulv"), Count("Goblin"), Count("Seeker"), Count("Boss")));
-        RandEventSystem.instance.SetRandomEvent(new RandomEvent { m_name = "army" }, place);
         Assert.Null(RandEventSystem.instance.GetCurrentRandomEvent());
         Assert.EndsWith("weather ThunderStorm.", Run("siege status"));
         Run("tod 0.5");
-        Wait(10);
+        Wait(12);
         Assert.Equal(Phase.Aftermath, Current.Phase);
         Assert.True(Count("Ulv") > 0 && Count("Goblin") > 0 && Count("Seeker") > 0);
-        RandEventSystem.instance.SetRandomEvent(new RandomEvent { m_name = "army" }, place);
         Assert.NotNull(RandEventSystem.instance.GetCurrentRandomEvent());
         Assert.EndsWith("weather Clear.", Run("siege status"));
     }
