@@ -83,7 +83,7 @@ public class SEMan(Character character)
     }
 }
 
-public enum Faction { Players, ForestMonsters, Undead, MountainMonsters, PlainsMonsters, MistlandsMonsters, Demon, Boss }
+public enum Faction { Players, ForestMonsters, Undead, MountainMonsters, PlainsMonsters, MistlandsMonsters, Demon }
 
 public class Character : MonoBehaviour
 {
@@ -344,7 +344,7 @@ public class Door : MonoBehaviour
 
 public class EffectArea : MonoBehaviour
 {
-    [System.Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 }
+    [System.Flags] public enum Type { None = 0, PlayerBase = 4 }
     public Type m_type;
 }
 

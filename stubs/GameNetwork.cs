@@ -54,7 +54,6 @@ public class ZDO(ZDOID uid, int prefab, Vector3 position, long owner)
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public long GetLong(int hash, long fallback = 0L) => Get(hash, fallback);
     public long GetLong(string name, long fallback = 0L) => GetLong(name.GetStableHashCode(), fallback);
     public int GetInt(int hash, int fallback = 0) => Get(hash, fallback);

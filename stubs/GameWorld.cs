@@ -13,7 +13,7 @@ public enum GlobalKeys { EventRate }
 
 public class Heightmap
 {
-    [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth }
 }
 
 public class WorldGenerator

@@ -60,7 +60,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new();
         internal bool m_active = true, m_keep;
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject(string name = "GameObject")
         {
@@ -250,6 +249,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null, Vulkan, OpenGLCore, Direct3D11 }
+    public enum GraphicsDeviceType { Null, Vulkan }
     public enum ShadowCastingMode { Off, On }
 }
