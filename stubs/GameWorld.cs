@@ -171,12 +171,10 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly string Description;
         public readonly ConsoleEvent Action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Description = description;
             Action = action;
             commands[command.ToLowerInvariant()] = this;
         }

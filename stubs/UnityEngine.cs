@@ -69,7 +69,6 @@ namespace UnityEngine
             s_all.Add(this);
         }
 
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => m_active = value;
 

@@ -66,7 +66,6 @@ namespace UnityEngine
     public class Texture2D(int width, int height, TextureFormat format, bool mipChain) : Texture
     {
         public static Texture2D whiteTexture { get; } = new(4, 4, TextureFormat.RGBA32, false);
-        public int width = width, height = height;
         public TextureWrapMode wrapMode;
         public FilterMode filterMode;
         private Color[] m_pixels;
