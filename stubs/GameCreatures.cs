@@ -194,6 +194,7 @@ public class BaseAI : MonoBehaviour
     protected virtual void Awake() => m_character = GetComponent<Character>();
 
     /// <summary>Players and tamed creatures stand on one side; everyone else by faction.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         Faction Side(Character c) => c.IsPlayer() || c.IsTamed() ? Faction.Players : c.m_faction;

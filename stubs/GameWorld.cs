@@ -132,7 +132,7 @@ public class RandEventSystem : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center }
     public static MessageHud instance;
     public readonly List<string> m_messages = new();
     private void Awake() => instance = this;
@@ -343,8 +343,8 @@ public static class Game
 
 namespace Splatform
 {
-    public readonly record struct PlatformUserID(string Id);
-    public class LocalUser { public PlatformUserID PlatformUserID { get; } = new("local"); }
+    public readonly struct PlatformUserID { }
+    public class LocalUser { public PlatformUserID PlatformUserID { get; } = new(); }
     public class DistributionPlatform { public LocalUser LocalUser { get; } = new(); }
     public static class PlatformManager { public static DistributionPlatform DistributionPlatform { get; } = new(); }
 }

@@ -131,9 +131,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
@@ -166,7 +164,6 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime)
         {
-            Time.unscaledDeltaTime = deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
             Time.unscaledTime += deltaTime;
             Time.time += Time.deltaTime;
@@ -207,7 +204,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, unscaledTime, deltaTime, unscaledDeltaTime, timeScale = 1f;
+        public static float time, unscaledTime, deltaTime, timeScale = 1f;
         public static int frameCount;
     }
 
@@ -216,7 +213,7 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Null;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public static class Physics
     {
@@ -249,5 +246,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null, Vulkan }
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off }
 }

@@ -10,8 +10,8 @@ namespace UnityEngine
         public static Camera main => GameObject.s_all.Select(go => go.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
@@ -46,7 +46,7 @@ namespace UnityEngine
         public void SetPositions(Vector3[] points) => positions = (Vector3[])points.Clone();
     }
 
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum SpriteMeshType { FullRect }
 
     public class Sprite : Object
     {
@@ -61,7 +61,7 @@ namespace UnityEngine
     public class Texture : Object { }
     public enum TextureFormat { RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Trilinear }
 
     public class Texture2D(int width, int height, TextureFormat format, bool mipChain) : Texture
     {
