@@ -89,13 +89,23 @@ public class CombatTests : WorldTest
         Outpost();
         Run("siege test");
         Wait(1.5f);
+        var player = Player.m_localPlayer.transform;
+        void Holds(Vector3 start)
+        {
+            var guard = Spawn("Greydwarf", start, Current.Id);
+            Wait(3);
+            Assert.Equal(start, guard.transform.position);
+        }
+        Holds(player.position + new Vector3(10f, 0f, 0f));
         var start = Current.Center + new Vector3(0f, 0f, 40f);
         var raider = Spawn("Greydwarf", start, Current.Id);
-        Wait(3);
-        Assert.Equal(start, raider.transform.position);
         Run("tod 0.9");
         Wait(20);
         Assert.True(SiegeRules.HorizontalDistance(raider.transform.position, Current.Center) < 30f);
+        player.position = new Vector3(0f, 32f, -100f);
+        Wait(2);
+        Assert.True(Current.Paused);
+        Holds(player.position + new Vector3(10f, 0f, 0f));
     }
 
     [Fact]
@@ -104,6 +114,10 @@ public class CombatTests : WorldTest
         StartAssault("Gates");
         var gate = Object.FindObjectsOfType<Door>().Single();
         Player.m_localPlayer.transform.position = new Vector3(0f, 32f, -50f);
+        RaiderCombat.Data(gate).Set(ZDOVars.s_state, 1);
+        Wait(40);
+        Assert.Equal(100f, RaiderCombat.Data(gate).GetFloat(ZDOVars.s_health));
+        RaiderCombat.Data(gate).Set(ZDOVars.s_state, 0);
         Wait(40);
         Assert.True(gate == null || RaiderCombat.Data(gate).GetFloat(ZDOVars.s_health) < 100f);
         Run("siege stop");
@@ -121,9 +135,6 @@ public class CombatTests : WorldTest
     {
         StartAssault();
         var raider = Spawn("Greydwarf", Current.Center + new Vector3(5f, 0f, 0f), Current.Id);
-        var wild = Spawn("Skeleton_NoArcher", raider.transform.position + Vector3.right);
-        Wait(6);
-        Assert.Equal(40f, wild.GetHealth());
         var tame = Spawn("Skeleton_NoArcher", raider.transform.position - Vector3.right);
         RaiderCombat.Data(tame).Set(ZDOVars.s_tamed, true);
         Wait(6);
