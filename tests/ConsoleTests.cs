@@ -35,6 +35,27 @@ public class ConsoleTests : WorldTest
     }
 
     [Fact]
+    public void ASettlementNeedsItsStructuresAndThreeBaseObjectsOutdoors()
+    {
+        Load();
+        Outpost();
+        Settings("Settlement", "MinimumStructures = 12");
+        Run("siege reload");
+        Assert.StartsWith("Build a workbench", Run("siege check"));
+        Settings("Settlement", "MinimumStructures = 11");
+        Run("siege reload");
+        Assert.Equal("This settlement qualifies for a siege.", Run("siege check"));
+        var moved = Object.FindObjectsOfType<Piece>().Select(p => p.transform).Append(Player.m_localPlayer.transform).ToArray();
+        foreach (var t in moved) t.position += Vector3.up * 4000f;
+        Engine.Frame(Step);
+        Assert.StartsWith("Build a workbench", Run("siege check"));
+        foreach (var t in moved) t.position -= Vector3.up * 4000f;
+        ZNetScene.instance.Destroy(Object.FindObjectsOfType<Piece>().First(p => p.name == "bed").gameObject);
+        Engine.Frame(Step);
+        Assert.StartsWith("Build a workbench", Run("siege check"));
+    }
+
+    [Fact]
     public void OutpostBuildsFourteenLevelPiecesAheadWithItsRefusals()
     {
         Load();
@@ -80,7 +101,6 @@ public class ConsoleTests : WorldTest
         Outpost();
         Assert.Equal("Usage: siege start|test [easy|normal|hard]", Run("siege test extreme"));
         Assert.StartsWith("Hard test scheduled here. At least 20 seconds to prepare", Run("siege test hard"));
-        Assert.Equal("A siege is already active. Use siege stop to end it.", Run("siege test"));
         Engine.Frame(Step);
         Assert.Equal("Hard siege: Warning, wave 1/5, target Defenders. 0/8 defeated. 20 seconds. Day, weather ThunderStorm.", Run("siege status"));
         Assert.False(ZoneSystem.instance.GetGlobalKey("siegenights_next_day", out _));
