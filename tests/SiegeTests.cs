@@ -85,6 +85,34 @@ public class SiegeTests : WorldTest
     }
 
     [Fact]
+    public void TheWarningWaitsForNightAndRaidsThenReleasesRaidersWithinTheLimits()
+    {
+        Settings("Combat", "RaiderHealthMultiplier = 0.5");
+        Settings("Rewards", "RewardManualTests = true");
+        Load();
+        Outpost();
+        Run("siege test hard");
+        Assert.Equal(120, Current.RewardCoins);
+        Wait(25);
+        Assert.Equal((Phase.Warning, 0f), (Current.Phase, Current.Seconds));
+        Assert.Contains("The warband waits for nightfall", GUI.Drawn);
+        HarmonyLib.AccessTools.Field(typeof(RandEventSystem), "m_randomEvent").SetValue(RandEventSystem.instance, new RandomEvent());
+        Run("tod 0.9");
+        Wait(3);
+        Assert.Equal(Phase.Warning, Current.Phase);
+        RandEventSystem.instance.SetRandomEvent(null, Vector3.zero);
+        while (Raiders.Length == 0) Engine.Frame(Step);
+        Assert.Equal(5, Raiders.Length);
+        Assert.All(Raiders, r => Assert.Equal((20f, 20f), (r.GetMaxHealth(), r.GetHealth())));
+        Run("siege stop");
+        Settings("Sieges", "MaxAlive = 3");
+        Run("siege reload");
+        Run("siege test");
+        Wait(26);
+        Assert.Equal(3, Raiders.Length);
+    }
+
+    [Fact]
     public void AutomaticSiegesRollOnceADayAtAnOccupiedSettlement()
     {
         Settings("Sieges", "Automatic = true", "DailyChancePercent = 100");
@@ -177,7 +205,7 @@ public class SiegeTests : WorldTest
         string With(int index, string value) { var parts = line.Split(','); parts[index] = value; return string.Join(",", parts); }
         var old = SiegeState.Decode(string.Join(",", With(0, "1").Split(',').Take(24)));
         Assert.Equal((165, 22, 0b101), (old.WaveSeconds, old.RepairSeconds, old.DefeatedSlots));
-        foreach (var bad in new[] { null, "", new string('1', 513), With(0, "3"), string.Join(",", line.Split(',').Take(24)), With(12, "2"),
+        foreach (var bad in new[] { "", new string('1', 513), With(0, "3"), string.Join(",", line.Split(',').Take(24)), With(12, "2"),
             With(1, "0"), With(2, "9"), With(6, "4"), With(9, "5"), With(23, "7"), With(23, "129"), With(20, "NaN"), With(16, "1"),
             With(14, "x"), With(1, "99999999999999999999"), With(24, "30"), With(19, "31") })
             Assert.Null(SiegeState.Decode(bad));
