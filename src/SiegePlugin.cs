@@ -31,7 +31,7 @@ public sealed class SiegePlugin : BaseUnityPlugin
         }
         catch
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
             Director = null;
             enabled = false;
             throw;
@@ -119,7 +119,7 @@ public sealed class SiegePlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         _presentation?.Dispose();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
         Director = null;
     }
 }
