@@ -105,7 +105,7 @@ internal static class RaiderCombat
   }
 
   private static bool IsRaider(Character character) =>
-    (Data(character)?.GetLong("siegenights_raider", 0L) ?? 0L) > 0L;
+    (Data(character)?.GetLong(SiegeDirector.RaiderKey, 0L) ?? 0L) > 0L;
 
   private static bool ProtectedFrom(Character first, Character second)
   {
@@ -144,7 +144,7 @@ internal static class RaiderCombat
     var data = Data(__instance);
     // Only the owner records, so one client writes the totals. Share is 1 for a direct player hit,
     // the tick's stored share when this character is the current status target, and 0 otherwise.
-    if ((data?.GetLong("siegenights_raider", 0L) ?? 0L) > 0L && __instance.IsOwner())
+    if ((data?.GetLong(SiegeDirector.RaiderKey, 0L) ?? 0L) > 0L && __instance.IsOwner())
       __state = (data, __instance.GetHealth(), attacker != null && attacker.IsPlayer() ? 1f : _statusTarget == __instance ? _statusPlayerShare : 0f);
     return true;
   }
@@ -157,9 +157,9 @@ internal static class RaiderCombat
     var dealt = Mathf.Max(0f, __state.Health - Mathf.Max(0f, __instance.GetHealth()));
     if (dealt <= 0f) return;
     var data = __state.Data;
-    data.Set("siegenights_damage_all", data.GetFloat("siegenights_damage_all", 0f) + dealt);
+    data.Set(SiegeDirector.DamageAllKey, data.GetFloat(SiegeDirector.DamageAllKey, 0f) + dealt);
     if (__state.PlayerShare > 0f)
-      data.Set("siegenights_damage_player", data.GetFloat("siegenights_damage_player", 0f) + dealt * __state.PlayerShare);
+      data.Set(SiegeDirector.DamagePlayerKey, data.GetFloat(SiegeDirector.DamagePlayerKey, 0f) + dealt * __state.PlayerShare);
   }
 
   private static void RecordFire(Character __instance, float __0)
@@ -186,7 +186,7 @@ internal static class RaiderCombat
   {
     if (damage <= 0f || !character.IsOwner()) return;
     var data = Data(character);
-    if ((data?.GetLong("siegenights_raider", 0L) ?? 0L) <= 0L) return;
+    if ((data?.GetLong(SiegeDirector.RaiderKey, 0L) ?? 0L) <= 0L) return;
     var playerDamage = _damageTarget == character && _damageFromPlayer;
     var state = additive
       ? SiegeRules.CombineDamageShare(remaining, damage, data.GetFloat(key, data.GetBool(key, false) ? 1f : 0f), playerDamage)
@@ -215,10 +215,10 @@ internal static class RaiderCombat
   private static void RecordDeath(Character __instance)
   {
     var data = Data(__instance);
-    if ((data?.GetLong("siegenights_raider", 0L) ?? 0L) > 0L && __instance.IsOwner())
+    if ((data?.GetLong(SiegeDirector.RaiderKey, 0L) ?? 0L) > 0L && __instance.IsOwner())
       SiegePlugin.Director?.ReportDeath(data);
   }
-  private static bool AllowDrops(CharacterDrop __instance) => (Data(__instance)?.GetLong("siegenights_raider", 0L) ?? 0L) <= 0L;
+  private static bool AllowDrops(CharacterDrop __instance) => (Data(__instance)?.GetLong(SiegeDirector.RaiderKey, 0L) ?? 0L) <= 0L;
   private static bool BuildDropList(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result)
   {
     if (AllowDrops(__instance)) return true;
@@ -232,7 +232,7 @@ internal static class RaiderCombat
     var view = __instance.GetComponent<ZNetView>();
     if (view == null || !view.IsValid() || !view.IsOwner()) return true;
     var data = view.GetZDO();
-    var id = data.GetLong("siegenights_raider", 0L);
+    var id = data.GetLong(SiegeDirector.RaiderKey, 0L);
     if (id == 0L) return true;
     var state = SiegePlugin.Current;
     // Orphan timer runs only once the director is ready. A raider whose siege is gone, different
@@ -294,7 +294,7 @@ internal static class RaiderCombat
   {
     var state = SiegePlugin.Current;
     if (state == null || state.Phase != Phase.Assault || state.Paused ||
-      Data(__instance)?.GetLong("siegenights_raider", 0L) != state.Id) return;
+      Data(__instance)?.GetLong(SiegeDirector.RaiderKey, 0L) != state.Id) return;
     var creature = CreatureTarget(__instance);
     // Raiders keep only player or tamed creature targets.
     if (creature != null && !creature.IsPlayer() && !creature.IsTamed()) CreatureTarget(__instance) = null;
@@ -316,8 +316,7 @@ internal static class RaiderCombat
 
   private static bool IsObjectivePiece(Piece piece, Objectives objective, Vector3 center)
   {
-    // 38 m matches Settlement.BuildRadius.
-    if (piece == null || !piece.IsPlacedByPlayer() || Vector3.Distance(piece.transform.position, center) > 38f) return false;
+    if (piece == null || !piece.IsPlacedByPlayer() || Vector3.Distance(piece.transform.position, center) > Settlement.BuildRadius) return false;
     if (objective == Objectives.Structures) return Settlement.IsStructural(piece);
     var door = piece.GetComponentInChildren<Door>();
     // A gate counts only while its door's stored state is 0, or always when the view field was not
@@ -351,7 +350,7 @@ internal static class RaiderCombat
     var state = SiegePlugin.Current;
     // The siege zone is under 150 m horizontally and under 55 m vertically, and lasts until
     // Aftermath.
-    return state != null && state.Phase != Phase.Aftermath && Math.Abs(point.y - state.Center.y) < 55f && SiegeRules.HorizontalDistance(point, state.Center) < 150f;
+    return state != null && state.Phase != Phase.Aftermath && Math.Abs(point.y - state.Center.y) < 55f && SiegeRules.HorizontalDistance(point, state.Center) < Settlement.IsolationRadius;
   }
   private static void BlockAmbientPoint(SpawnSystem.SpawnData __0, ref Vector3 __1, ref bool __result)
   { if (__result && NearSiege(__1) && IsAmbientMonster(__0.m_prefab)) __result = false; }

@@ -170,7 +170,7 @@ internal sealed class SiegeDirector
             // Sites within 38 m of each other merge, so several players in one settlement count as
             // one site for the random pick.
             if (_settlement.TryFind(zdo.GetPosition(), Rules.MinimumStructures.Value, out var center) &&
-                !_sites.Exists(site => SiegeRules.HorizontalDistance(site, center) < 38f))
+                !_sites.Exists(site => SiegeRules.HorizontalDistance(site, center) < Settlement.BuildRadius))
                 _sites.Add(center);
         }
         if (_sites.Count == 0) return;
@@ -273,7 +273,7 @@ internal sealed class SiegeDirector
             {
                 // A living raider more than 150 m from the centre, measured horizontally, ends the
                 // siege.
-                if (SiegeRules.HorizontalDistance(zdo.GetPosition(), siege.Center) > 150f)
+                if (SiegeRules.HorizontalDistance(zdo.GetPosition(), siege.Center) > Settlement.IsolationRadius)
                 {
                     leftArea = true;
                     break;

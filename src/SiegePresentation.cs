@@ -371,7 +371,7 @@ internal sealed class SiegePresentation(ManualLogSource log) : IDisposable
         _texture.Apply(true, true);
         // 128 pixels per unit makes the sprite 1×1 m, so the localScale set in DrawStorm is the
         // cloud size in metres.
-        _sprite = Sprite.Create(_texture, new(0, 0, size, size), new(.5f, .5f), 128, 0, SpriteMeshType.FullRect);
+        _sprite = Sprite.Create(_texture, new(0, 0, size, size), new(.5f, .5f), size, 0, SpriteMeshType.FullRect);
         _storm = new("Siege storm");
         // Survives scene loads. It is hidden when out of range and destroyed only in Dispose.
         UnityEngine.Object.DontDestroyOnLoad(_storm);
