@@ -473,7 +473,7 @@ internal sealed class SiegeDirector
         const float step = 29f;
         // Example: Id % 360 = 100 on wave 2 gives 190°. Attempts 6–11 turn to 280°, so 24 attempts
         // cover all four quarters, each with ±29° jitter.
-        float sector = (int)(siege.Id % 360L) + 90f * ((siege.Wave - 1) % 4);
+        float sector = siege.Id % 360L + 90f * ((siege.Wave - 1) % 4);
         var players = ZNet.instance.GetAllCharacterZDOS();
         for (int attempt = 0; attempt < 24; attempt++)
         {
@@ -513,8 +513,7 @@ internal sealed class SiegeDirector
             zdo.Persistent = true;
             creature.SetLevel(1);
             creature.SetMaxHealth(Mathf.Max(10f, creature.GetMaxHealth() * siege.HealthMultiplier));
-            var drop = instance.GetComponent<CharacterDrop>();
-            drop?.SetDropsEnabled(false);
+            instance.GetComponent<CharacterDrop>()?.SetDropsEnabled(false);
             ai.SetDespawnInDay(false);
             ai.SetHuntPlayer(false);
             ai.Alert();

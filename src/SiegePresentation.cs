@@ -116,8 +116,7 @@ internal sealed class SiegePresentation(ManualLogSource log) : IDisposable
                 break;
             case Phase.Assault:
                 _warningTitle = $"DEFEND THE SETTLEMENT  ·  WAVE {state.Wave}/{state.Waves}";
-                var raidWaveSize = WaveSize(state.Difficulty, state.Wave);
-                _warningDetail = state.Paused ? "The siege waits for defenders to return" : $"{state.Fallen}/{raidWaveSize} defeated  ·  {Objective(state.Difficulty, state.Target, state.Wave)}  ·  {timer}";
+                _warningDetail = state.Paused ? "The siege waits for defenders to return" : $"{state.Fallen}/{WaveSize(state.Difficulty, state.Wave)} defeated  ·  {Objective(state.Difficulty, state.Target, state.Wave)}  ·  {timer}";
                 break;
             case Phase.Breather:
                 _warningTitle = "REPAIR AND REGROUP";
@@ -164,7 +163,7 @@ internal sealed class SiegePresentation(ManualLogSource log) : IDisposable
     {
         // The base angle comes from the id, turning 90° per wave and repeating every 4 waves. Id %
         // 360 = 45 on wave 3 gives 225°. Sin/Cos put 0° on +z.
-        var angle = ((int)(state.Id % 360) + 90 * ((state.Wave - 1) % 4)) * Mathf.Deg2Rad;
+        var angle = (state.Id % 360 + 90 * ((state.Wave - 1) % 4)) * Mathf.Deg2Rad;
         return new(Mathf.Sin(angle), 0, Mathf.Cos(angle));
     }
 
