@@ -188,10 +188,10 @@ internal static class RaiderCombat
     var data = Data(character);
     if ((data?.GetLong(SiegeDirector.RaiderKey, 0L) ?? 0L) <= 0L) return;
     var playerDamage = _damageTarget == character && _damageFromPlayer;
-    var state = additive
+    var share = additive
       ? SiegeRules.CombineDamageShare(remaining, damage, data.GetFloat(key, data.GetBool(key, false) ? 1f : 0f), playerDamage)
       : playerDamage ? 1f : 0f;
-    data.Set(key, state);
+    data.Set(key, share);
   }
   private static void CreditBurn(SE_Burning __instance, out (Character, float) __state)
   {

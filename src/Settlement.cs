@@ -71,25 +71,25 @@ internal sealed class Settlement
     // A base needs at least `minimum` structural pieces and 3 player-base effect pieces within 38
     // m. The loop returns as soon as both are met. Per-prefab results are cached in both
     // dictionaries.
-    var structural = 0; var enclosure = 0;
+    var structural = 0; var basePieces = 0;
     foreach (var zdo in _near)
     {
       if (!IsPlayerBuilt(zdo) || Vector3.Distance(zdo.GetPosition(), center) > BuildRadius) continue;
       var prefab = zdo.GetPrefab();
-      if (!_structures.TryGetValue(prefab, out var ordinary))
+      if (!_structures.TryGetValue(prefab, out var isStructural))
       {
         var gameObject = ZNetScene.instance.GetPrefab(prefab);
-        ordinary = gameObject != null && IsStructural(gameObject.GetComponent<Piece>());
-        _structures.Add(prefab, ordinary);
+        isStructural = gameObject != null && IsStructural(gameObject.GetComponent<Piece>());
+        _structures.Add(prefab, isStructural);
         var baseObject = false;
         if (gameObject != null)
           foreach (var area in gameObject.GetComponentsInChildren<EffectArea>(true))
             if ((area.m_type & EffectArea.Type.PlayerBase) != 0) baseObject = true;
         _baseObjects.Add(prefab, baseObject);
       }
-      if (ordinary) structural++;
-      if (_baseObjects[prefab]) enclosure++;
-      if (structural >= minimum && enclosure >= 3) return true;
+      if (isStructural) structural++;
+      if (_baseObjects[prefab]) basePieces++;
+      if (structural >= minimum && basePieces >= 3) return true;
     }
     return false;
   }

@@ -254,8 +254,8 @@ internal sealed class SiegeDirector
     private void AdvanceWave(float elapsed)
     {
         var siege = Current;
-        int advancing = 0;
-        bool hasWave = false;
+        int alive = 0;
+        bool changed = false;
         bool leftArea = false;
         ReadRaiders();
         foreach (var zdo in _near)
@@ -278,9 +278,9 @@ internal sealed class SiegeDirector
                     leftArea = true;
                     break;
                 }
-                advancing++;
+                alive++;
             }
-            else hasWave |= Deposit(slot, zdo.GetFloat(DamagePlayerKey), zdo.GetFloat(DamageAllKey));
+            else changed |= Deposit(slot, zdo.GetFloat(DamagePlayerKey), zdo.GetFloat(DamageAllKey));
         }
         if (leftArea)
         {
@@ -312,7 +312,7 @@ internal sealed class SiegeDirector
         }
         // At most 5 raiders are released per tick, limited by the living cap and the slots left.
         // Example: limit 8 with 6 alive, wave of 12 with 10 released gives min(5, 2, 2) = 2.
-        int release = Math.Min(5, Math.Min(siege.AliveLimit - advancing, waveSize - siege.Released));
+        int release = Math.Min(5, Math.Min(siege.AliveLimit - alive, waveSize - siege.Released));
         if (release > 0)
             _settlement.ReadNearby(siege.Center);
         for (int i = 0; i < release; i++)
@@ -320,11 +320,11 @@ internal sealed class SiegeDirector
             // Spawning stops at the first failure, so released slots stay contiguous.
             if (!SpawnRaider(siege.Released + 1)) break;
             siege.Released++;
-            hasWave = true;
+            changed = true;
         }
-        // hasWave also becomes true when a death is deposited. The 15-second withdrawal therefore
+        // changed also becomes true when a death is deposited. The 15-second withdrawal therefore
         // needs ticks with no spawn, no death and nobody alive.
-        if (release > 0 && !hasWave && advancing == 0)
+        if (release > 0 && !changed && alive == 0)
         {
             _spawnBlockedFor += elapsed;
             if (_spawnBlockedFor >= 15f)
@@ -334,7 +334,7 @@ internal sealed class SiegeDirector
             }
         }
         else _spawnBlockedFor = 0f;
-        if (hasWave || _lastTick >= _nextPublish) Publish();
+        if (changed || _lastTick >= _nextPublish) Publish();
     }
 
     private void ReadRaiders()
@@ -470,7 +470,7 @@ internal sealed class SiegeDirector
         if (generator is null) return false;
         var prefab = RaiderPrefab(generator.GetBiome(siege.Center), siege.Wave, slot);
         if (prefab == null) return false;
-        const float step = 29f;
+        const float jitter = 29f;
         // Example: Id % 360 = 100 on wave 2 gives 190°. Attempts 6–11 turn to 280°, so 24 attempts
         // cover all four quarters, each with ±29° jitter.
         float sector = siege.Id % 360L + 90f * ((siege.Wave - 1) % 4);
@@ -478,7 +478,7 @@ internal sealed class SiegeDirector
         for (int attempt = 0; attempt < 24; attempt++)
         {
             // Each wave approaches from its own quarter of the compass.
-            float bearing = (sector + attempt / 6 * 90f + UnityEngine.Random.Range(-step, step)) * Mathf.Deg2Rad;
+            float bearing = (sector + attempt / 6 * 90f + UnityEngine.Random.Range(-jitter, jitter)) * Mathf.Deg2Rad;
             float distance = UnityEngine.Random.Range(44f, 65f);
             var point = siege.Center + new Vector3(Mathf.Sin(bearing), 0f, Mathf.Cos(bearing)) * distance;
             // Where the ground isn't loaded, the world generator height is used instead.
@@ -555,8 +555,8 @@ internal sealed class SiegeDirector
         if (siege.FinalCoins > 0)
         {
             var coin = ZNetScene.instance.GetPrefab("Coins");
-            var chunk = coin != null ? coin.GetComponent<ItemDrop>() : null;
-            if (chunk == null)
+            var coinDrop = coin != null ? coin.GetComponent<ItemDrop>() : null;
+            if (coinDrop == null)
             {
                 siege.FinalCoins = 0;
             }
@@ -564,7 +564,7 @@ internal sealed class SiegeDirector
             {
                 // Coins drop in full stacks plus a remainder. Example: 250 with a stack size of
                 // 100 gives 100, 100 and 50. Max(1) keeps a zero stack size from looping forever.
-                int stack = Math.Max(1, chunk.m_itemData.m_shared.m_maxStackSize);
+                int stack = Math.Max(1, coinDrop.m_itemData.m_shared.m_maxStackSize);
                 for (int left = siege.FinalCoins; left > 0; left -= stack)
                     UnityEngine.Object.Instantiate(coin, siege.Center + Vector3.up * 1.3f, Quaternion.identity)
                         .GetComponent<ItemDrop>().SetStack(Math.Min(stack, left));

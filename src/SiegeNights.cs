@@ -23,7 +23,7 @@ namespace SiegeNights
             var rotation = Quaternion.LookRotation(forward);
             var nearby = new List<Piece>(); Piece.GetAllPiecesInRadius(center, 8f, nearby);
             if (nearby.Count > 0) return "The outpost needs an open spot away from other pieces.";
-            var pieces = new[]{
+            var pieces = new (string Name, float X, float Z, float Yaw)[]{
                 ("wood_floor",-1f,-1f,0f),("wood_floor",1f,-1f,0f),("wood_floor",-1f,1f,0f),("wood_floor",1f,1f,0f),
                 ("woodwall",-1f,2f,0f),("woodwall",1f,2f,0f),("woodwall",-2f,1f,90f),("woodwall",2f,1f,90f),("woodwall",-2f,-1f,90f),("woodwall",2f,-1f,90f),
                 ("wood_gate",0f,-2f,0f),("piece_workbench",0.75f,1.1f,180f),("bed",-0.8f,0.75f,180f),("fire_pit",3.6f,0.1f,0f)};
@@ -32,10 +32,10 @@ namespace SiegeNights
             var prefabs=new GameObject[pieces.Length]; var grounds=new float[pieces.Length]; var minGround=float.MaxValue; var maxGround=float.MinValue;
             for(int i=0;i<pieces.Length;i++)
             {
-                var piece=pieces[i]; var position=center+rotation*new Vector3(piece.Item2,0f,piece.Item3);
+                var piece=pieces[i]; var position=center+rotation*new Vector3(piece.X,0f,piece.Z);
                 // If the lowercase name is not found, the capitalised name is tried.
-                var prefab=ZNetScene.instance.GetPrefab(piece.Item1); if(prefab==null&&piece.Item1=="fire_pit") prefab=ZNetScene.instance.GetPrefab("Fire_Pit");
-                if(prefab==null||prefab.GetComponent<Piece>()==null) return "The test outpost could not find the buildable prefab '"+piece.Item1+"'.";
+                var prefab=ZNetScene.instance.GetPrefab(piece.Name); if(prefab==null&&piece.Name=="fire_pit") prefab=ZNetScene.instance.GetPrefab("Fire_Pit");
+                if(prefab==null||prefab.GetComponent<Piece>()==null) return "The test outpost could not find the buildable prefab '"+piece.Name+"'.";
                 prefabs[i]=prefab;
                 // Rejects spots with no ground, water within 0.5 of the surface, lava or blocked
                 // areas, and any solid, piece or vehicle overlap 0.75 above the ground.
@@ -48,11 +48,11 @@ namespace SiegeNights
             var userId=Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID;
             for(int i=0;i<pieces.Length;i++)
             {
-                var piece=pieces[i]; var position=center+rotation*new Vector3(piece.Item2,0f,piece.Item3);
+                var piece=pieces[i]; var position=center+rotation*new Vector3(piece.X,0f,piece.Z);
                 // Every piece except the fire pit sits just above the highest ground sample so the
                 // floors stay level. The fire pit keeps its own ground height.
-                position.y=piece.Item1=="fire_pit"?grounds[i]:maxGround+0.05f;
-                var obj=UnityEngine.Object.Instantiate(prefabs[i],position,rotation*Quaternion.Euler(0f,piece.Item4,0f));
+                position.y=piece.Name=="fire_pit"?grounds[i]:maxGround+0.05f;
+                var obj=UnityEngine.Object.Instantiate(prefabs[i],position,rotation*Quaternion.Euler(0f,piece.Yaw,0f));
                 obj.GetComponent<Piece>().SetCreator(creator,userId); obj.GetComponent<WearNTear>()?.OnPlaced();
             }
             return "Test outpost built ahead. Use siege check, then siege test easy.";

@@ -145,11 +145,11 @@ internal sealed class SiegePresentation(ManualLogSource log) : IDisposable
         var center = state.Center + direction * 30;
         // Forces one extra strike in the last 5 s of a warning. _finalStrike limits it to once per
         // stage.
-        var nextFinalStrike = !_finalStrike && state.Phase == Phase.Warning && seconds > 0 && seconds <= 5;
+        var finalStrikeDue = !_finalStrike && state.Phase == Phase.Warning && seconds > 0 && seconds <= 5;
         // Pausing stops strikes, but the storm is still drawn.
-        if (!state.Paused && (now >= _nextStrike || nextFinalStrike))
+        if (!state.Paused && (now >= _nextStrike || finalStrikeDue))
         {
-            _finalStrike |= nextFinalStrike;
+            _finalStrike |= finalStrikeDue;
             if (_openingStrikes > 0) _openingStrikes--;
             // Once the opening burst is spent, strikes come every 24 s during a warning and every
             // 35 s otherwise.
